@@ -5,7 +5,7 @@ namespace PelleVik.Launcher;
 /// command is always asked for, and absence is always a default rather than wanting an answer
 /// from someone, because a command can be run from a shortcut or a terminal with nobody watching.
 /// </summary>
-public sealed record LauncherArgs(string Root, bool Install, bool Uninstall, bool Text, bool Yes,
+public sealed record LauncherArgs(string? Root, bool Install, bool Uninstall, bool Text, bool Yes,
     bool RemoveData, string? Folder, bool NoMenu, bool NoShortcut, bool NoCommand)
 {
     /// <summary>The first value given to --install is the root; a bare --install asks for an install.</summary>

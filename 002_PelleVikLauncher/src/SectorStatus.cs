@@ -23,12 +23,12 @@ public sealed record SectorStatus(bool Online, int Pilots, int? Protocol = null,
             // non-integer count is Unknown rather than an empty world.
             if (root.ValueKind != JsonValueKind.Object
                 || !root.TryGetProperty("pilots", out var pilots)
-                || !pilots.TryGetInt32(out var fleet))
+                || pilots.ValueKind != JsonValueKind.Number || !pilots.TryGetInt32(out var fleet))
                 return Unknown;
             // An absent or non-integer protocol stays null, and so does a schema that is missing,
             // not a string, or empty; both stay unknown, never wrong.
             int? protocol = root.TryGetProperty("protocol", out var version)
-                && version.TryGetInt32(out var number) ? number : null;
+                && version.ValueKind == JsonValueKind.Number && version.TryGetInt32(out var number) ? number : null;
             var schema = root.TryGetProperty("schema", out var shape)
                 && shape.ValueKind == JsonValueKind.String
                 && shape.GetString() is { Length: > 0 } named ? named : null;

@@ -4,6 +4,7 @@ using PelleVik.Launch;
 using PelleVik.Update;
 using PelleVik.Launcher.App.Kit;
 using Path = System.IO.Path;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace PelleVik.Launcher.App;
 
@@ -281,6 +282,13 @@ public partial class Launcher : Control
         GetTree().Quit(code);
     }
 
+    /// <summary>Puts a question at the terminal: yes is true, no is false, and no answer at all (the end of input) is null.</summary>
+    static bool? Ask(string question)
+    {
+        Console.Write(question + " [y/N] ");
+        string? answer = Console.ReadLine();
+        return answer is null ? null : answer.Trim().ToLowerInvariant() is "y" or "yes";
+    }
 
     async Task WatchSector(Uri root, CancellationToken stop)
     {
@@ -376,10 +384,10 @@ public partial class Launcher : Control
         }
         LauncherView? now = flow?.Now;
         if (now is null) { return; }
-        // A finished run that ends Ready with an entry point means a newer launcher was installed,
+        // A finished run that ends HandOff with an entry point means a newer launcher was installed,
         // so it takes over instead of showing Play; requiring the task to be complete keeps this
         // from firing while the flow is still writing.
-        if (now.State == LauncherState.Ready && now.Entry is { } newer && running is { IsCompleted: true })
+        if (now.State == LauncherState.HandOff && now.Entry is { } newer && running is { IsCompleted: true })
         {
             HandOff(newer);
             return;

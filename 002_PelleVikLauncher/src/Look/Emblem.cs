@@ -110,8 +110,7 @@ public static class Emblem
         var p = Fall(t);
         // Opacity ramps up over the first 6% of the cycle, multiplying the fade-out already
         // applied in Fall.
-        p.Opacity *= System.Math.Min(1, u / 0.06);             // burns in as it leaves the wake
-        return p;
+        return p with { Opacity = p.Opacity * System.Math.Min(1, u / 0.06) };             // burns in as it leaves the wake
     });
 
     /// <summary>The in-place turn at a wall-clock time: the mark turns at <see cref="TurnRate"/> degrees a second forever.</summary>
@@ -121,7 +120,7 @@ public static class Emblem
     public static readonly double[] StillShips = { 0.02, 0.42, 0.72 };
 
     /// <summary>One prow in its own frame: a bevelled dart nose over a tapered core, the two swept lower sponsons, and the two stabilizer spikes. Five polygons total.</summary>
-    public static readonly IReadOnlyList<IReadOnlyList<(double, double)>> Ship = BuildShip();
+    public static readonly IReadOnlyList<IReadOnlyList<(double X, double Y)>> Ship = BuildShip();
 
     /// <summary>A lower sponson, which sweeps behind and forward of the core, classic prow wing geometry. <paramref name="k"/> is -1 or 1 for port or starboard.</summary>
     internal static (double, double)[] Sponson(int k) => new (double, double)[]

@@ -26,6 +26,11 @@ public partial class GlassPanel : MarginContainer, ISerializationListener
     public GlassPanel()
     {
         blurred ??= GD.Load<Shader>("res://theme/glass.gdshader");
+        Build();
+    }
+
+    private void Build()
+    {
         // Goes through EditorOnly so the material assigned here is unbuilt again before scripts
         // are serialised.
         EditorOnly.Set(this, this, CanvasItem.PropertyName.Material, glass);
@@ -58,6 +63,9 @@ public partial class GlassPanel : MarginContainer, ISerializationListener
         // Runs before serialisation, so the material set through EditorOnly is taken down first.
         EditorOnly.Unbuild(this);
     }
+
+    /// <summary>Builds the pane again once the scripts are back.</summary>
+    public void OnAfterDeserialize() => EditorOnly.Rebuild(this, Build);
 
     public override void _Draw()
     {

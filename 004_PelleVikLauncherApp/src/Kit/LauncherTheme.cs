@@ -51,7 +51,7 @@ public static class LauncherTheme
         theme.DefaultFontSize = 12;
 
         // Named roles (Look/Type.cs): a role is a Label type variation.
-        foreach (var role in Type.Roles)
+        foreach (var role in Look.Type.Roles)
         {
             // Each role becomes a Label variation, so scenes select it through
             // theme_type_variation by the role's name.

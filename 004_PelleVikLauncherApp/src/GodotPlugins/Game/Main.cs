@@ -20,7 +20,7 @@ namespace GodotPlugins.Game
             {
                 // The resolver must be set before any engine interop call, or the engine assembly
                 // cannot find its native imports.
-                var resolver = new GodotDllImportResolver(godotDllHandle).OnResolveDllImport;
+                DllImportResolver resolver = new GodotDllImportResolver(godotDllHandle).OnResolveDllImport;
                 NativeLibrary.SetDllImportResolver(typeof(GodotObject).Assembly, resolver);
                 NativeFuncs.Initialize(unmanagedCallbacks, unmanagedCallbacksSize);
                 ManagedCallbacks.Create(outManagedCallbacks);
