@@ -18,7 +18,7 @@ public sealed record LauncherPaths(string Launcher, string Game)
         // With no root given, everything lands in a PelleVik directory under the user's local
         // application data.
         root ??= Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PelleVik");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "PelleVik");
         return new LauncherPaths(
             Path.Combine(root, "launcher"),
             Path.Combine(TestBuilds.Home(root, channel), "game"));

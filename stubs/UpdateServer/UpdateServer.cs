@@ -25,7 +25,7 @@ return 0;
 public sealed class UpdateServer(SigningKey key) : IDisposable
 {
 	private readonly Dictionary<string, byte[]> published = [];
-	private readonly HttpListener listener = new();
+	private Loopback? loopback;
 
 	public string Platform { get; } = Installation.CurrentPlatform;
 
@@ -46,27 +46,15 @@ public sealed class UpdateServer(SigningKey key) : IDisposable
 		}
 	}
 
-	public void Start(int port)
+	public void Start(int port) => (loopback = new Loopback(Answer)).Start(port);
+
+	private async Task Answer(HttpListenerContext context)
 	{
-		listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-		listener.Start();
-		_ = Task.Run(Serve);
+		byte[]? body;
+		lock (published) published.TryGetValue(context.Request.Url!.AbsolutePath.TrimStart('/'), out body);
+		context.Response.StatusCode = body is null ? 404 : 200;
+		if (body is not null) await context.Response.OutputStream.WriteAsync(body);
 	}
 
-	private async Task Serve()
-	{
-		while (listener.IsListening)
-		{
-			HttpListenerContext context;
-			try { context = await listener.GetContextAsync(); }
-			catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-			byte[]? body;
-			lock (published) published.TryGetValue(context.Request.Url!.AbsolutePath.TrimStart('/'), out body);
-			context.Response.StatusCode = body is null ? 404 : 200;
-			if (body is not null) await context.Response.OutputStream.WriteAsync(body);
-			context.Response.Close();
-		}
-	}
-
-	public void Dispose() => listener.Close();
+	public void Dispose() => loopback?.Dispose();
 }
