@@ -63,6 +63,41 @@ public class WindowTests
 	}
 
 	[Fact]
+	public async Task A_newer_installed_launcher_takes_over_once_it_confirms_and_is_rolled_back_when_it_exits()
+	{
+		using var s = new Scratch();
+		s.Desktop.Apply(new InstallChoices(s.Places.DefaultRoot), "pellevik-launcher", new Dictionary<int, byte[]>());
+		var folder = LauncherPaths.Under(s.Places.DefaultRoot).Launcher;
+		var (server, source, _) = s.Serve();
+		using var _server = server;
+		async Task Install(string build, string script)
+		{
+			var entry = Path.Combine(s.Root, "src", "launcher-" + build, "pellevik-launcher");
+			Directory.CreateDirectory(Path.GetDirectoryName(entry)!);
+			File.WriteAllText(entry, "#!/bin/sh\n" + script + "\n");
+			File.SetUnixFileMode(entry, (UnixFileMode)0b111_101_101);
+			server.Publish("launcher", Path.GetDirectoryName(entry)!, "pellevik-launcher", build);
+			using var launcher = new Installation(folder, s.Trusted, Scratch.Platform);
+			await launcher.UpdateAsync(source, "launcher");
+		}
+		string Current() { using var launcher = Installation.ReadOnly(folder, s.Trusted, Scratch.Platform); return launcher.Current!.Build; }
+
+		await Install("1", "exit 0");
+		await Install("2", "exit 0");
+		using (var silent = new Launcher(s, Offline()))
+		{
+			silent.See("Status: Couldn't download PelleVik. Check your connection and try again.");
+			Assert.Equal("1", Current());
+			silent.Exit();
+		}
+		await Install("3", "echo $$ > \"$(dirname \"$0\")/../../handoff.txt\"; sleep 1");
+		using var confirmed = new Launcher(s, Offline());
+		Assert.True(SpinWait.SpinUntil(() => confirmed.HasExited, 30_000), confirmed.Output);
+		Assert.Equal(0, confirmed.Exit());
+		Assert.Equal("3", Current());
+	}
+
+	[Fact]
 	public void The_uninstall_dialog_removes_the_launcher_then_asks_about_the_game()
 	{
 		using var s = new Scratch();

@@ -89,8 +89,13 @@ public sealed class Installation : IDisposable
 		foreach (var old in Directory.EnumerateDirectories(Builds).ToList())
 			if (Path.GetFileName(old) != state!.Directory && Path.GetFileName(old) != state.Previous && !keep.Contains(old))
 			{
-				Directory.Delete(old, recursive: true);
-				File.Delete(old + ".json");
+				// Best effort: the update is done, and a folder left over goes with the next one.
+				try
+				{
+					File.Delete(old + ".json");
+					Directory.Delete(old, recursive: true);
+				}
+				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 			}
 		return UpdateOutcome.Installed;
 	}
@@ -106,17 +111,7 @@ public sealed class Installation : IDisposable
 	public IReadOnlyList<string> Verify()
 	{
 		if (Current is null || state is null) return ["Nothing is installed."];
-		var problems = new List<string>();
-		foreach (var file in Current.Files)
-		{
-			try
-			{
-				using var content = File.OpenRead(Path.Combine(Builds, state.Directory, file.Path));
-				file.Verify(content);
-			}
-			catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or UpdateRejected) { problems.Add($"{file.Path}: {ex.Message}"); }
-		}
-		return problems;
+		return [.. Current.Files.Select(file => Problem(file, Path.Combine(Builds, state.Directory, file.Path)) is { } problem ? $"{file.Path}: {problem}" : null).OfType<string>()];
 	}
 
 	/// <summary>Makes the previous build current again, when there is one.</summary>
@@ -145,7 +140,7 @@ public sealed class Installation : IDisposable
 		foreach (var file in manifest.Files)
 		{
 			var target = Path.Combine(root, file.Path);
-			if (!Whole(file, target))
+			if (Problem(file, target) is not null)
 			{
 				Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 				var part = target + ".part";
@@ -183,15 +178,16 @@ public sealed class Installation : IDisposable
 		Write(root + ".json", JsonSerializer.SerializeToUtf8Bytes(manifest, Signed.Json));
 	}
 
-	private static bool Whole(BuildFile file, string path)
+	/// <summary>Why the file on disk isn't the one listed, or null when it is.</summary>
+	private static string? Problem(BuildFile file, string path)
 	{
 		try
 		{
 			using var content = File.OpenRead(path);
 			file.Verify(content);
-			return true;
+			return null;
 		}
-		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or UpdateRejected) { return false; }
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or UpdateRejected) { return ex.Message; }
 	}
 
 	private void Switch(State next)
