@@ -49,7 +49,7 @@ public class TextUninstallTests
 		var root = s.Places.DefaultRoot;
 		void Install()
 		{
-			desktop.Apply(new InstallChoices(root), "pellevik-launcher", new Dictionary<int, byte[]>());
+			s.Install(root);
 			Directory.CreateDirectory(Path.Combine(root, "game"));
 			File.WriteAllText(Path.Combine(root, "game", "pack"), "game");
 		}

@@ -43,7 +43,6 @@ public class LauncherFlowTests
 	{
 		using var s = new Scratch();
 		var (server, source, _) = s.Serve();
-		using var _server = server;
 		server.Publish("launcher", s.Build("launcher"), "game.sh", "7");
 		var paths = LauncherPaths.Under(Path.Combine(s.Root, "root"), "live");
 		var flow = new LauncherFlow(paths, source, s.Trusted, Scratch.Platform, "live", "/elsewhere/pellevik-launcher");
@@ -73,7 +72,6 @@ public class InstallFlowTests
 	{
 		using var s = new Scratch();
 		var (server, source, _) = s.Serve();
-		using var _server = server;
 		server.Publish("launcher", s.Build("launcher"), "game.sh", "7");
 		var icons = new Dictionary<int, byte[]> { [16] = [1, 2, 3] };
 		var root = Path.Combine(s.Root, "Games", "PelleVik");

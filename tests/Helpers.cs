@@ -14,6 +14,10 @@ public sealed class Scratch : IDisposable
 	public string Home => Path.Combine(Root, "home");
 	public DesktopPlaces Places => DesktopPlaces.From(name => name == "HOME" ? Home : null);
 	public DesktopInstall Desktop => new(Places, new SystemTools());
+	private readonly List<UpdateServer> servers = [];
+
+	/// <summary>A desktop install in a folder, with no icons.</summary>
+	public InstallRecord Install(string root) => Desktop.Apply(new InstallChoices(root), "pellevik-launcher", new Dictionary<int, byte[]>());
 	public static string Platform => Installation.CurrentPlatform;
 
 	/// <summary>A build folder whose entry is a script that records its arguments beside itself.</summary>
@@ -28,10 +32,11 @@ public sealed class Scratch : IDisposable
 		return folder;
 	}
 
-	/// <summary>An update server on loopback, signing with this scratch's key.</summary>
+	/// <summary>An update server on loopback, signing with this scratch's key, and stopped with it.</summary>
 	public (UpdateServer Server, HttpUpdateSource Source, Uri Uri) Serve()
 	{
 		var server = new UpdateServer(Key);
+		servers.Add(server);
 		var port = FreePort();
 		server.Start(port);
 		var uri = new Uri($"http://127.0.0.1:{port}/");
@@ -49,6 +54,7 @@ public sealed class Scratch : IDisposable
 
 	public void Dispose()
 	{
+		servers.ForEach(server => server.Dispose());
 		Key.Dispose();
 		try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
 	}

@@ -71,9 +71,8 @@ public class PlayTests
 	static async Task<string> Installed(Scratch s)
 	{
 		var root = s.Places.DefaultRoot;
-		s.Desktop.Apply(new InstallChoices(root), "pellevik-launcher", new Dictionary<int, byte[]>());
+		s.Install(root);
 		var (server, source, _) = s.Serve();
-		using var _server = server;
 		server.Publish("live", s.Build("game"), "game.sh", "1.0");
 		using var game = new Installation(LauncherPaths.Under(root).Game, s.Trusted, Scratch.Platform);
 		await game.UpdateAsync(source, "live");

@@ -61,7 +61,6 @@ public class InstallationTests
 	{
 		using var s = new Scratch();
 		var (server, source, _) = s.Serve();
-		using var _server = server;
 		var folder = Path.Combine(s.Root, "game");
 		var reports = new List<UpdateProgress>();
 		using var game = new Installation(folder, s.Trusted, Scratch.Platform);
@@ -96,7 +95,6 @@ public class InstallationTests
 	{
 		using var s = new Scratch();
 		var (server, source, _) = s.Serve();
-		using var _server = server;
 		using var game = new Installation(Path.Combine(s.Root, "game"), s.Trusted, Scratch.Platform);
 		server.Publish("live", s.Build("v1"), "game.sh", "1.0");
 		await game.UpdateAsync(source, "live");
@@ -124,7 +122,6 @@ public class InstallationTests
 	{
 		using var s = new Scratch();
 		var (server, source, _) = s.Serve();
-		using var _server = server;
 		using var game = new Installation(Path.Combine(s.Root, "game"), s.Trusted, Scratch.Platform);
 		server.Publish("live", s.Build("v1"), "game.sh", "1.0");
 		server.Publish("next", s.Build("v2", "two"), "game.sh", "2.0");

@@ -19,7 +19,7 @@ public class TerminalTests
 	public void Uninstall_at_a_terminal_asks_on_standard_input()
 	{
 		using var s = new Scratch();
-		s.Desktop.Apply(new InstallChoices(s.Places.DefaultRoot), "pellevik-launcher", new Dictionary<int, byte[]>());
+		s.Install(s.Places.DefaultRoot);
 		using var launcher = new Launcher(s, "--headless", "--", "--uninstall");
 		launcher.Send("y");
 		launcher.Send("yes");
@@ -52,7 +52,7 @@ public class WindowTests
 	public void The_test_builds_box_keeps_the_choice_and_starts_the_launcher_again_on_staging()
 	{
 		using var s = new Scratch();
-		s.Desktop.Apply(new InstallChoices(s.Places.DefaultRoot), "pellevik-launcher", new Dictionary<int, byte[]>());
+		s.Install(s.Places.DefaultRoot);
 		using var launcher = new Launcher(s, Offline());
 		launcher.See("TestBuilds: [ ] Test builds", "Retry: [Try again]");
 		launcher.Send("press TestBuilds");
@@ -66,10 +66,9 @@ public class WindowTests
 	public async Task A_newer_installed_launcher_takes_over_once_it_confirms_and_is_rolled_back_when_it_exits()
 	{
 		using var s = new Scratch();
-		s.Desktop.Apply(new InstallChoices(s.Places.DefaultRoot), "pellevik-launcher", new Dictionary<int, byte[]>());
+		s.Install(s.Places.DefaultRoot);
 		var folder = LauncherPaths.Under(s.Places.DefaultRoot).Launcher;
 		var (server, source, _) = s.Serve();
-		using var _server = server;
 		async Task Install(string build, string script)
 		{
 			var entry = Path.Combine(s.Root, "src", "launcher-" + build, "pellevik-launcher");
@@ -102,7 +101,7 @@ public class WindowTests
 	{
 		using var s = new Scratch();
 		var root = s.Places.DefaultRoot;
-		s.Desktop.Apply(new InstallChoices(root), "pellevik-launcher", new Dictionary<int, byte[]>());
+		s.Install(root);
 		Directory.CreateDirectory(Path.Combine(root, "game"));
 		File.WriteAllText(Path.Combine(root, "game", "pack"), "game");
 		using var launcher = new Launcher(s, Offline("--uninstall"));
@@ -122,7 +121,6 @@ public class WindowTests
 	{
 		using var s = new Scratch();
 		var (server, _, uri) = s.Serve();
-		using var _server = server;
 		server.Publish("launcher", s.Build("launcher"), "game.sh", "7");
 		using var launcher = new Launcher(s, "--", "--updates", uri.ToString(), "--server", "ws://127.0.0.1:9/play", "--install");
 		launcher.See("Setup/Primary: [Install]");

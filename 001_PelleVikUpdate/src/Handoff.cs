@@ -18,7 +18,8 @@ public static class Handoff
 		if (given.Contains("--handed-off")) return null;
 		using var installed = Installation.ReadOnly(launcherFolder, trusted, platform);
 		var entry = installed.EntryPath;
-		return entry is not null && File.Exists(entry) && Path.GetFullPath(entry) != Path.GetFullPath(self)
+		// Verify checks every listed file, the entry among them.
+		return entry is not null && Path.GetFullPath(entry) != Path.GetFullPath(self)
 			&& installed.Verify().Count == 0 ? entry : null;
 	}
 

@@ -14,11 +14,14 @@ public static class OS
 	private static readonly System.Collections.Generic.Dictionary<int, Process> started = [];
 
 	/// <summary>What follows `--` on the command line.</summary>
-	public static string[] GetCmdlineUserArgs()
+	public static string[] GetCmdlineUserArgs() => CommandLine().User;
+
+	/// <summary>The command line's engine arguments, before `--`, and the user's, after it.</summary>
+	internal static (string[] Engine, string[] User) CommandLine()
 	{
 		var all = Environment.GetCommandLineArgs();
 		var split = Array.IndexOf(all, "--");
-		return split < 0 ? [] : all[(split + 1)..];
+		return split < 0 ? (all, []) : (all[..split], all[(split + 1)..]);
 	}
 
 	public static string GetExecutablePath() => Environment.ProcessPath!;
@@ -55,12 +58,7 @@ public static class OS
 public static class DisplayServer
 {
 	/// <summary>"headless" when --headless stands before `--`, as in Godot.</summary>
-	public static string GetName()
-	{
-		var all = Environment.GetCommandLineArgs();
-		var split = Array.IndexOf(all, "--");
-		return all.Take(split < 0 ? all.Length : split).Contains("--headless") ? "headless" : "X11";
-	}
+	public static string GetName() => OS.CommandLine().Engine.Contains("--headless") ? "headless" : "X11";
 }
 
 public static class Time
