@@ -92,6 +92,7 @@ public class InstallFlowTests
 		Assert.Equal(0, await text.InstallAsync(other, text.Choices(LauncherArgs.Parse(["--install", "--no-shortcut"]), null)));
 		Assert.Contains("PelleVik is installed.", output.ToString());
 		Assert.False(s.Desktop.Find()!.Shortcut);
+		Assert.Equal(Path.Combine(s.Root, "C"), text.Choices(LauncherArgs.Parse(["--install", Path.Combine(s.Root, "C")]), null).Root);
 
 		server.Dispose();
 		var failing = new InstallFlow(s.Desktop, source, s.Trusted, Scratch.Platform, "/elsewhere/pellevik-launcher", icons);

@@ -11,9 +11,14 @@ sealed class Launcher : IDisposable
 	readonly Process process;
 	readonly List<string> lines = [];
 
-	public Launcher(Scratch scratch, params string[] args)
+	/// <summary>The folder the host runs from.</summary>
+	public static string Folder => Path.GetDirectoryName(Host)!;
+
+	public Launcher(Scratch scratch, params string[] args) : this(Host, scratch, args) { }
+
+	public Launcher(string program, Scratch scratch, params string[] args)
 	{
-		var info = new ProcessStartInfo(Host, args) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+		var info = new ProcessStartInfo(program, args) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
 		info.Environment["HOME"] = scratch.Home;
 		foreach (var name in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME", "XDG_BIN_HOME", "XDG_DESKTOP_DIR" }) info.Environment.Remove(name);
 		process = Process.Start(info)!;

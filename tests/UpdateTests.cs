@@ -82,6 +82,8 @@ public class InstallationTests
 
 		File.WriteAllText(Path.Combine(Path.GetDirectoryName(game.EntryPath)!, "data", "pack.txt"), "tampered");
 		Assert.Contains(game.Verify(), p => p.StartsWith("data/pack.txt"));
+		await game.UpdateAsync(source, "live");
+		Assert.Empty(game.Verify());
 
 		game.RollBack();
 		Assert.Equal("2.0", game.Current!.Build);

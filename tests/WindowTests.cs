@@ -20,6 +20,24 @@ public class TerminalTests
 	{
 		using var s = new Scratch();
 		s.Install(s.Places.DefaultRoot);
+		// A second install, in a folder of its own, removed through its own start script.
+		var other = Path.Combine(s.Root, "B");
+		s.Install(other);
+		foreach (var file in Directory.EnumerateFiles(Launcher.Folder, "*", SearchOption.AllDirectories))
+		{
+			var copy = Path.Combine(other, "launcher", "builds", "host", Path.GetRelativePath(Launcher.Folder, file));
+			Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+			File.Copy(file, copy);
+		}
+		File.WriteAllText(Path.Combine(other, "launcher", "current.json"), "{\"directory\":\"host\"}");
+		using (var own = new Launcher(DesktopInstall.Starter(other), s, "--uninstall", "--yes", "--text"))
+		{
+			Assert.Equal(0, own.Exit());
+			Assert.Contains($"still in {other}.", own.Output);
+		}
+		Assert.Null(s.Desktop.Find(other));
+		Assert.NotNull(s.Desktop.Find());
+
 		using var launcher = new Launcher(s, "--headless", "--", "--uninstall");
 		launcher.Send("y");
 		launcher.Send("yes");

@@ -79,9 +79,14 @@ public sealed class Installation : IDisposable
 		CancellationToken cancel = default, IReadOnlyList<string>? held = null, bool protectSelf = false)
 	{
 		var (manifest, directory) = await OpenAsync(source, channel, cancel);
-		if (state?.Directory == directory && Current is not null) return UpdateOutcome.Current;
+		if (state?.Directory == directory && Current is not null)
+		{
+			// The current build is checked on disk, and only the files that fail are fetched again.
+			if (Verify().Count > 0) await DownloadAsync(source, manifest, directory, progress, cancel);
+			return UpdateOutcome.Current;
+		}
 		var keep = (held ?? []).Select(h => Path.GetFullPath(h)).ToList();
-		// The running launcher's own folder is never written into: a build that would land there
+		// A new build never lands in the running launcher's own folder: one that would land there
 		// goes into a folder of its own.
 		if (protectSelf && keep.Contains(Path.Combine(Builds, directory))) directory += "-" + DateTime.UtcNow.Ticks;
 		await DownloadAsync(source, manifest, directory, progress, cancel);

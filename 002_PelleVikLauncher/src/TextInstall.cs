@@ -21,9 +21,9 @@ public sealed class TextInstall(DesktopInstall desktop, TextWriter output, Func<
         // An existing install's choices are the starting point, so repairing keeps whatever was
         // picked before and flags can only switch things off.
         InstallChoices choices = existing != null ? existing.Choices : new(desktop.Places.DefaultRoot);
-        // --folder is honoured only for a fresh install; an existing install stays in its recorded
-        // root.
-        if (args.Folder is { } folder && existing is null) choices = choices with { Root = Path.GetFullPath(folder) };
+        // --folder, else the root given to --install, is honoured only for a fresh install; an
+        // existing install stays in its recorded root.
+        if ((args.Folder ?? args.Root) is { } folder && existing is null) choices = choices with { Root = Path.GetFullPath(folder) };
         if (args.NoMenu) choices = choices with { Menu = false };
         if (args.NoShortcut) choices = choices with { Shortcut = false };
         if (args.NoCommand) choices = choices with { Command = false };

@@ -259,7 +259,7 @@ public partial class Launcher : Control
         int code;
         try
         {
-            if (asked.Uninstall) { code = install.Uninstall(asked, self); }
+            if (asked.Uninstall) { code = install.Uninstall(asked with { Root = asked.Root ?? LauncherPaths.InstalledRoot(self) }, self); }
             else if (asked.Install || asked.Root is not null)
             {
                 code = await install.InstallAsync(NewInstall(desktop!, self), install.Choices(asked, record));
