@@ -16,20 +16,18 @@ public class TerminalTests
 	}
 
 	[Fact]
-	public void Uninstall_at_a_terminal_asks_on_standard_input()
+	public async Task Uninstall_at_a_terminal_asks_on_standard_input()
 	{
 		using var s = new Scratch();
 		s.Install(s.Places.DefaultRoot);
-		// A second install, in a folder of its own, removed through its own start script.
+		// A second install, in a folder of its own with the host as its launcher build, removed
+		// through its own start script.
 		var other = Path.Combine(s.Root, "B");
 		s.Install(other);
-		foreach (var file in Directory.EnumerateFiles(Launcher.Folder, "*", SearchOption.AllDirectories))
-		{
-			var copy = Path.Combine(other, "launcher", "builds", "host", Path.GetRelativePath(Launcher.Folder, file));
-			Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-			File.Copy(file, copy);
-		}
-		File.WriteAllText(Path.Combine(other, "launcher", "current.json"), "{\"directory\":\"host\"}");
+		var (server, source, _) = s.Serve();
+		server.Publish("launcher", Launcher.Folder, "pellevik-launcher", "1");
+		using (var installed = new Installation(LauncherPaths.Under(other).Launcher, s.Trusted, Scratch.Platform))
+			await installed.UpdateAsync(source, "launcher");
 		using (var own = new Launcher(DesktopInstall.Starter(other), s, "--uninstall", "--yes", "--text"))
 		{
 			Assert.Equal(0, own.Exit());
