@@ -32,14 +32,14 @@ public partial class ProgressRing : Control
     public override void _Draw()
     {
         var c = Size / 2f;
-        // The radius leaves one thickness of margin so the stroke stays inside the control; a
-        // control too small for that draws nothing.
+        // The radius leaves one thickness of margin so the stroke and its halo stay inside the
+        // control; a control too small for that draws nothing.
         float r = MathF.Min(Size.X, Size.Y) / 2f - Thickness;
         if (r <= 0f) return;
         var cyan = LauncherTheme.ToColor(Palette.Shield);
 
         DrawArc(c, r, 0f, Mathf.Tau, 96, cyan with { A = 0.15f }, Thickness, true);
-        DrawArc(c, r + Thickness + 3f, 0f, Mathf.Tau, 96, cyan with { A = 0.25f }, 1f, true);
+        DrawArc(c, r + Thickness - .5f, 0f, Mathf.Tau, 96, cyan with { A = 0.25f }, 1f, true);
 
         float start = -Mathf.Pi / 2f;
         if (Fraction is { } f)
