@@ -392,18 +392,18 @@ public partial class Launcher : Control
             HandOff(newer);
             return;
         }
-        Show(now, accounts?.Now ?? new AccountView(AccountState.SettingUp, null));
+        Show(now, accounts?.Now ?? new AccountView(AccountState.Checking, null));
     }
 
     void Show(LauncherView now, AccountView account)
     {
-        form.Visible = account.State is AccountState.SignedOut or AccountState.Working;
+        form.Visible = account.State is AccountState.SignedOut or AccountState.Busy;
         signedIn.Visible = account.State == AccountState.SignedIn;
-        signIn.Disabled = account.State == AccountState.Working;
+        signIn.Disabled = account.State == AccountState.Busy;
         // The password is cleared once sign-in succeeds so it does not stay in the field.
         if (account.State == AccountState.SignedIn && password.Text.Length > 0) { password.Text = ""; }
         pilot.Text = account.Name ?? "";
-        accountStatus.Text = account.Message ?? (account.State == AccountState.SettingUp ? "Checking your login…" : "");
+        accountStatus.Text = account.Message ?? (account.State == AccountState.Checking ? "Checking your login…" : "");
         accountStatus.Visible = accountStatus.Text.Length > 0;
         status.Text = now.Status;
         build.Text = now.Build ?? "";
@@ -434,7 +434,7 @@ public partial class Launcher : Control
         string? held = now.CanPlay ? PlayHold.Holds(wire, now.Entry, sectorNow) : null;
         if (held is not null) { status.Text = held; }
         play.Disabled = !now.CanPlay || held is not null || account.State != AccountState.SignedIn;
-        retry.Visible = held is not null || now.State is LauncherState.Offline or LauncherState.Stopped;
+        retry.Visible = held is not null || now.State is LauncherState.Offline or LauncherState.Failed;
         retry.Text = held is not null ? "Check again" : "Try again";
     }
 

@@ -308,12 +308,12 @@ public partial class LauncherSetup : Control
 		// A finished install shows a full ring even if the last reported fraction fell short.
 		ring.Fraction = view.State == InstallState.Done ? 1.0 : view.Fraction;
 		percent.Text = ring.Fraction is { } fraction ? $"{fraction * 100:0}%" : "";
-		// The launcher step is done once preparing is over, unless the run failed before an entry
+		// The launcher step is done once copying is over, unless the run failed before an entry
 		// existed.
-		Step(launcherStep, view.State == InstallState.Preparing ? StepState.Active
+		Step(launcherStep, view.State == InstallState.Copying ? StepState.Active
 			: view.State == InstallState.Failed && flow.Entry is null ? StepState.Failed
 			: StepState.Done);
-		var settingUp = view.State switch { InstallState.Preparing => StepState.Waiting, InstallState.Working => StepState.Active,
+		var settingUp = view.State switch { InstallState.Copying => StepState.Waiting, InstallState.Adding => StepState.Active,
 			InstallState.Done => StepState.Done, _ => StepState.Failed };
 		// A failure with no entry yet means the launcher step itself failed, so the desktop steps
 		// never started and stay waiting rather than showing red.

@@ -67,5 +67,5 @@ public sealed record LauncherView(LauncherState State, string Status, long Done 
     public double? Fraction => Total > 0 ? Math.Clamp((double)Done / Total, 0, 1) : null;
 
     /// <summary>Whether Play is active: there is a launcher to run, and nothing else is in the way.</summary>
-    public bool CanPlay => State is LauncherState.Ready or LauncherState.Orphaned && Entry is not null;
+    public bool CanPlay => State is LauncherState.Ready or LauncherState.Offline && Entry is not null;
 }

@@ -1,13 +1,13 @@
 namespace PelleVik.Launcher;
 
-/// <summary>Where the account block is. The window's names stand beside the flow's for the same states.</summary>
-public enum AccountState { Checking, SignedOut, Busy, SignedIn, SettingUp = Checking, Working = Busy }
+/// <summary>Where the account block is.</summary>
+public enum AccountState { Checking, SignedOut, Busy, SignedIn }
 
 /// <summary>Where an install is: the launcher step, then the desktop steps.</summary>
-public enum InstallState { Copying, Adding, Done, Failed, Preparing = Copying, Working = Adding }
+public enum InstallState { Copying, Adding, Done, Failed }
 
 /// <summary>Where the launcher's update is.</summary>
-public enum LauncherState { Checking, Downloading, Ready, Offline, Failed, HandOff, Orphaned = Offline, Stopped = Failed }
+public enum LauncherState { Checking, Downloading, Ready, Offline, Failed, HandOff }
 
 /// <summary>A sector's account endpoints, as <see cref="AccountFlow"/> asks them.</summary>
 public interface IAccounts
