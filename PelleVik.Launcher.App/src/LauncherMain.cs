@@ -329,9 +329,9 @@ public partial class Launcher : Control
     void Run()
     {
         // Retry and Play-triggered runs are ignored while one is still going.
-        if (flow is not { } method || running is { IsCompleted: false }) { return; }
+        if (flow is not { } launcherFlow || running is { IsCompleted: false }) { return; }
         retry.Visible = false;
-        running = Task.Run(() => method.RunAsync(cancel.Token));
+        running = Task.Run(() => launcherFlow.RunAsync(cancel.Token));
     }
 
     void HandOff(string newer)

@@ -72,13 +72,13 @@ public static class LauncherTheme
         theme.SetConstant("shadow_outline_size", "Label", 3);
 
         var button = Palette.Button;
-        // Every box comes from an, so all states share the same margins; text does not shift when
+        // Every box comes from Box, so all states share the same margins; text does not shift when
         // the state changes.
-        theme.SetStylebox("normal", "Button", an(button, Palette.GlassEdge));
-        theme.SetStylebox("hover", "Button", an(button, Palette.Shield.WithAlpha(0.6)));
-        theme.SetStylebox("pressed", "Button", an(Palette.ChipOn, Palette.Friendly.WithAlpha(0.8)));
-        theme.SetStylebox("hover_pressed", "Button", an(Palette.ChipOn, Palette.Friendly));
-        theme.SetStylebox("disabled", "Button", an(button.WithAlpha(0.5), Palette.GlassEdge.WithAlpha(0.1)));
+        theme.SetStylebox("normal", "Button", Box(button, Palette.GlassEdge));
+        theme.SetStylebox("hover", "Button", Box(button, Palette.Shield.WithAlpha(0.6)));
+        theme.SetStylebox("pressed", "Button", Box(Palette.ChipOn, Palette.Friendly.WithAlpha(0.8)));
+        theme.SetStylebox("hover_pressed", "Button", Box(Palette.ChipOn, Palette.Friendly));
+        theme.SetStylebox("disabled", "Button", Box(button.WithAlpha(0.5), Palette.GlassEdge.WithAlpha(0.1)));
         // An empty focus box means no focus outline is drawn over the other states.
         theme.SetStylebox("focus", "Button", new StyleBoxEmpty());
         theme.SetColor("font_color", "Button", Palette.Text.ToColor());
@@ -97,8 +97,8 @@ public static class LauncherTheme
         // size.
         theme.SetFontSize("font_size", "Button", 13);
 
-        theme.SetStylebox("normal", "LineEdit", an(Palette.Field, Palette.GlassEdge));
-        theme.SetStylebox("focus", "LineEdit", an(Palette.Field, Palette.Shield.WithAlpha(0.55)));
+        theme.SetStylebox("normal", "LineEdit", Box(Palette.Field, Palette.GlassEdge));
+        theme.SetStylebox("focus", "LineEdit", Box(Palette.Field, Palette.Shield.WithAlpha(0.55)));
         theme.SetColor("font_color", "LineEdit", Palette.Text.ToColor());
         theme.SetColor("font_placeholder_color", "LineEdit", Palette.Dim.ToColor());
         theme.SetColor("caret_color", "LineEdit", Palette.ShieldHot.ToColor());
@@ -115,7 +115,7 @@ public static class LauncherTheme
         theme.SetColor("font_hover_color", "CheckBox", Palette.ShieldHot.ToColor());
         theme.SetFontSize("font_size", "CheckBox", 13);
         theme.SetStylebox("panel", "TooltipPanel",
-            an(Palette.Panel.WithAlpha(0.94), Palette.GlassEdge));
+            Box(Palette.Panel.WithAlpha(0.94), Palette.GlassEdge));
         theme.SetColor("font_color", "TooltipLabel", Palette.Text.ToColor());
         theme.SetFontSize("font_size", "TooltipLabel", 13);
 
@@ -126,7 +126,7 @@ public static class LauncherTheme
     /// Corner radius is fixed at 5 and margins at 8 by 4 for every box. Border sets all four sides
     /// to the same width.
     /// </summary>
-    internal static StyleBoxFlat an(Rgb fill, Rgb edge, int border = 1)
+    internal static StyleBoxFlat Box(Rgb fill, Rgb edge, int border = 1)
     {
         return new StyleBoxFlat
         {

@@ -50,17 +50,17 @@ public static class Emblem
     }
 
     /// <summary>The three wakes behind the still mark, as the two edges of a tapering ribbon.</summary>
-    public static IReadOnlyList<(IReadOnlyList<(double, double)> Edge, IReadOnlyList<(double, double)> B)> Streams(int steps = 80)
+    public static IReadOnlyList<(IReadOnlyList<(double, double)> Inner, IReadOnlyList<(double, double)> Outer)> Streams(int steps = 80)
     {
-        var arms = new List<(IReadOnlyList<(double, double)> Edge, IReadOnlyList<(double, double)> B)>();
+        var arms = new List<(IReadOnlyList<(double, double)> Inner, IReadOnlyList<(double, double)> Outer)>();
         for (int f = 0; f < Arms; f++)
         {
             // The three arms start 120° apart, at -60°, 60° and 180°, and each runs from radius 30
             // in to 10.1.
             var (_, at) = Spiral(30, 10.1, (f * 120 - 60) * Deg, ArmTurn);
             var c = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, steps + 1), j => at((double)j / steps)));
-            var edge = new List<(double, double)>();
-            var b = new List<(double, double)>();
+            var inner = new List<(double, double)>();
+            var outer = new List<(double, double)>();
             for (int s = 0; s < c.Length; s++)
             {
                 // Each point's direction comes from its two neighbours. At the two ends the index
@@ -73,10 +73,10 @@ public static class Emblem
                 // (nx, ny) is the unit normal to the local direction. The half-width tapers
                 // linearly from 1.7 at the outer start to 0.45 at the inner end.
                 double nx = -(yb - ya) / ln, ny = (xb - xa) / ln, half = (3.4 + -2.5 * s / (c.Length - 1)) / 2;
-                edge.Add((c[s].X + nx * half, c[s].Y + ny * half));
-                b.Add((c[s].X - nx * half, c[s].Y - ny * half));
+                inner.Add((c[s].X + nx * half, c[s].Y + ny * half));
+                outer.Add((c[s].X - nx * half, c[s].Y - ny * half));
             }
-            arms.Add((edge, b));
+            arms.Add((inner, outer));
         }
         return arms;
     }
