@@ -266,9 +266,7 @@ public partial class Launcher : Control
             }
             else
             {
-                Console.WriteLine("PelleVik needs a display to play. In a terminal, the launcher can:\n" +
-                    "  pellevik --install     install PelleVik, or repair it (--folder DIR, --no-menu, --no-shortcut, --no-command)\n" +
-                    "  pellevik --uninstall   remove it (--yes to skip the question, --remove-data to remove the game and pilot data too)");
+                Console.WriteLine(TextInstall.Usage);
                 // Exit code 2 means no command was given; 1 means the command threw.
                 code = 2;
             }
@@ -446,7 +444,7 @@ public partial class Launcher : Control
         string ticket = LaunchTicket.Issue(paths.Home, DateTimeOffset.UtcNow);
         // The reopen record carries this launcher's arguments minus the hand-off marker, so
         // reopening after the game does not skip setup checks as a handed-off copy would.
-        new ReopenLauncher(1, OS.GetExecutablePath(), given.Where(a => a != "--handed-off").ToArray()).Write(paths.Home);
+        new ReopenLauncher(ReopenLauncher.CurrentFormat, OS.GetExecutablePath(), given.Where(a => a != "--handed-off").ToArray()).Write(paths.Home);
         Start(prepared, ["--launcher", paths.Home, "--ticket", ticket]);
     }
 

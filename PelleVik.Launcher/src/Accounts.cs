@@ -205,7 +205,7 @@ public sealed class AccountFlow
 		{
 			// The file is written only when both name and token came back, and with the name the
 			// sector gave, not the one typed.
-			new LauncherLogin(1, server, who, token).Write(root);
+			new LauncherLogin(LauncherLogin.CurrentFormat, server, who, token).Write(root);
 			Now = new AccountView(AccountState.SignedIn, who);
 		}
 		else

@@ -173,8 +173,8 @@ public sealed class Installation : IDisposable
 					throw;
 				}
 				if (!OperatingSystem.IsWindows())
-					// rwxr-xr-x or rw-r--r--.
-					File.SetUnixFileMode(part, file.Executable ? (UnixFileMode)0b111_101_101 : (UnixFileMode)0b110_100_100);
+					File.SetUnixFileMode(part, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead
+						| (file.Executable ? UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute : UnixFileMode.None));
 				File.Move(part, target, overwrite: true);
 			}
 			done += file.Size;

@@ -43,7 +43,7 @@ public partial class EmblemView : Control
 
         var hot = Palette.Hot;
         var cyan = Palette.Shield;
-        var centre = ToScreen(32, 32);
+        var centre = ToScreen(Emblem.C, Emblem.C);
         float turn = Mathf.DegToRad(Alive ? (float)Emblem.Turn(time) : 0f);
 
         foreach (var (inner, outer) in streams)
@@ -94,7 +94,7 @@ public partial class EmblemView : Control
         }
 
         // The void itself, then its hot rim, drawn last so the streams run into it.
-        DrawCircle(centre, (float)(9.5 * k), LauncherTheme.ToColor(Palette.Void));
+        DrawCircle(centre, (float)(Emblem.Horizon * k), LauncherTheme.ToColor(Palette.Void));
         DrawArc(centre, (float)(10.4 * k), 0f, Mathf.Tau, 96, LauncherTheme.ToColor(hot), 1.6f * k, true);
 
         // Only the streams turn; the ships stay put.

@@ -18,7 +18,7 @@ public static class LauncherTheme
     }
 
     /// <summary>A cached <see cref="FontVariation" /> of Oxanium at a weight and tracking.</summary>
-    public static Font Font(int weight = 400, double tracking = 0, int size = 12)
+    public static Font Font(int weight = 400, double tracking = 0, int size = Look.Type.Xs)
     {
         font ??= GD.Load<FontFile>("res://fonts/Oxanium.ttf");
         // Tracking is a fraction of the size, rounded to whole pixels: 0.08 at 13 px is 1.04,
@@ -48,7 +48,7 @@ public static class LauncherTheme
         var theme = new Theme();
         // Font() with its defaults gives weight 400, no tracking.
         theme.DefaultFont = Font();
-        theme.DefaultFontSize = 12;
+        theme.DefaultFontSize = Look.Type.Xs;
 
         // Named roles (Look/Type.cs): a role is a Label type variation.
         foreach (var role in Look.Type.Roles)
@@ -92,10 +92,10 @@ public static class LauncherTheme
         theme.SetColor("icon_hover_pressed_color", "Button", Palette.Friendly.ToColor());
         theme.SetColor("icon_disabled_color", "Button", Palette.Dim.WithAlpha(0.45).ToColor());
         // Buttons use 13px semibold with a little tracking.
-        theme.SetFont("font", "Button", Font(600, 0.08, 13));
-        // This must match the 13 given to Font above, or the tracking in pixels will not match the
+        theme.SetFont("font", "Button", Font(600, 0.08, Look.Type.Sm));
+        // This must match the size given to Font above, or the tracking in pixels will not match the
         // size.
-        theme.SetFontSize("font_size", "Button", 13);
+        theme.SetFontSize("font_size", "Button", Look.Type.Sm);
 
         theme.SetStylebox("normal", "LineEdit", Box(Palette.Field, Palette.GlassEdge));
         theme.SetStylebox("focus", "LineEdit", Box(Palette.Field, Palette.Shield.WithAlpha(0.55)));
@@ -103,7 +103,7 @@ public static class LauncherTheme
         theme.SetColor("font_placeholder_color", "LineEdit", Palette.Dim.ToColor());
         theme.SetColor("caret_color", "LineEdit", Palette.ShieldHot.ToColor());
         theme.SetColor("selection_color", "LineEdit", Palette.Shield.WithAlpha(0.35).ToColor());
-        theme.SetFontSize("font_size", "LineEdit", 13);
+        theme.SetFontSize("font_size", "LineEdit", Look.Type.Sm);
 
         // The checkbox icons carry their own box, so the checkbox styles are empty.
         foreach (var state in new[] { "normal", "hover", "pressed", "hover_pressed", "focus", "disabled" })
@@ -113,11 +113,11 @@ public static class LauncherTheme
         theme.SetIcon("checked", "CheckBox", Icons.Named("checkboxTicked", 18));
         theme.SetColor("font_color", "CheckBox", Palette.Text.ToColor());
         theme.SetColor("font_hover_color", "CheckBox", Palette.ShieldHot.ToColor());
-        theme.SetFontSize("font_size", "CheckBox", 13);
+        theme.SetFontSize("font_size", "CheckBox", Look.Type.Sm);
         theme.SetStylebox("panel", "TooltipPanel",
             Box(Palette.Panel.WithAlpha(0.94), Palette.GlassEdge));
         theme.SetColor("font_color", "TooltipLabel", Palette.Text.ToColor());
-        theme.SetFontSize("font_size", "TooltipLabel", 13);
+        theme.SetFontSize("font_size", "TooltipLabel", Look.Type.Sm);
 
         return theme;
     }

@@ -27,21 +27,17 @@ public static class Type
     public const int Xl6 = 32;
     public const int Xl7 = 40;
 
-    /// <summary>
-    /// Role sizes are written as literals, but each matches a step of the scale above: 15 = Lg, 11
-    /// = Xs2, 14 = Md, 12 = Xs, 10 = Xs3. Change both together.
-    /// </summary>
-    public static readonly TypeRole Title = new("Title", 15, 700, 0.16, true);
-    public static readonly TypeRole Heading = new("Heading", 11, 600, 0.16, true);
-    public static readonly TypeRole Subheading = new("Subheading", 14, 600, 0.0, false);
-    public static readonly TypeRole Body = new("Body", 12, 400, 0.0, false);
-    public static readonly TypeRole Helper = new("Helper", 11, 400, 0.0, false);
+    public static readonly TypeRole Title = new("Title", Lg, 700, 0.16, true);
+    public static readonly TypeRole Heading = new("Heading", Xs2, 600, 0.16, true);
+    public static readonly TypeRole Subheading = new("Subheading", Md, 600, 0.0, false);
+    public static readonly TypeRole Body = new("Body", Xs, 400, 0.0, false);
+    public static readonly TypeRole Helper = new("Helper", Xs2, 400, 0.0, false);
     /// <summary>
     /// The Name string is "SmallLabel" even though the field is Label. Anything looking a role up
     /// by Name must use the string.
     /// </summary>
-    public static readonly TypeRole Label = new("SmallLabel", 10, 600, 0.12, true);
-    public static readonly TypeRole Readout = new("Readout", 14, 600, 0.04, false);
+    public static readonly TypeRole Label = new("SmallLabel", Xs3, 600, 0.12, true);
+    public static readonly TypeRole Readout = new("Readout", Md, 600, 0.04, false);
 
     /// <summary>
     /// Listed in declaration order. A new role only appears here if it is added to this array as
