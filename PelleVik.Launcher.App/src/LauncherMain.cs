@@ -190,8 +190,8 @@ public partial class Launcher : Control
         ReleaseKeys.Trusted, Installation.CurrentPlatform, self, MenuIcons());
 
     static Dictionary<int, byte[]> MenuIcons() =>
-        DesktopInstall.IconSizes.Select(size => (size, Godot.FileAccess.GetFileAsBytes($"res://assets/brand/hicolor/pellevik-{size}.png")))
-            .Where(i => i.Item2.Length > 0).ToDictionary(i => i.size, i => i.Item2);
+        DesktopInstall.IconSizes.Select(size => (size, bytes: Godot.FileAccess.GetFileAsBytes($"res://assets/brand/hicolor/pellevik-{size}.png")))
+            .Where(i => i.bytes.Length > 0).ToDictionary(i => i.size, i => i.bytes);
 
     void Installed(InstallRecord done, string self)
     {

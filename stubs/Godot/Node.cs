@@ -32,7 +32,7 @@ public interface ISerializationListener
 public sealed record StringName(string Value)
 {
 	public static implicit operator StringName(string value) => new(value);
-	public static explicit operator string(StringName name) => name.Value;
+	public static implicit operator string(StringName name) => name.Value;
 	public override string ToString() => Value;
 }
 

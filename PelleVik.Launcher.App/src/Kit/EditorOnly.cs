@@ -143,7 +143,7 @@ public static class EditorOnly
         var parts = new List<string>();
         for (Node n = node; n is not null; n = n.GetParent())
         {
-            parts.Add((string)n.Name);
+            parts.Add(n.Name);
             // Stops at the first node with no owner, so the path is relative to that piece of the
             // scene and not to the whole tree.
             if (n.Owner is null) break;   // the root of this piece of the scene

@@ -23,7 +23,7 @@ public static class LauncherTheme
         font ??= GD.Load<FontFile>("res://fonts/Oxanium.ttf");
         // Tracking is a fraction of the size, rounded to whole pixels: 0.08 at 13 px is 1.04,
         // which rounds to 1.
-        var spacing = (int)System.Math.Round(tracking * size);
+        var spacing = (int)Math.Round(tracking * size);
         // Size is folded into spacing, so calls that round to the same spacing share one
         // variation. Weight 600 with spacing 1 gives key 600001. A spacing of 1000 or more would
         // collide with the next weight's keys.

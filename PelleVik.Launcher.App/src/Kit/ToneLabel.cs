@@ -24,7 +24,7 @@ public partial class ToneLabel : Label
 		typeof(Palette).GetField(name, BindingFlags.Public | BindingFlags.Static)?.GetValue(null) is Rgb colour
 			? colour : null;
 
-	public static System.Collections.Generic.IEnumerable<string> Names =>
+	public static IEnumerable<string> Names =>
 		typeof(Palette).GetFields(BindingFlags.Public | BindingFlags.Static)
 			.Where(f => f.FieldType == typeof(Rgb)).Select(f => f.Name);
 

@@ -84,8 +84,8 @@ public partial class TooltipLayer : CanvasLayer
 		View.Modulate = changed ? Colors.Transparent : Colors.White;
 		var size = View.GetCombinedMinimumSize();
 		View.Size = size;
-		var transform = active.Value.Item1.GetGlobalTransformWithCanvas();
-		var target = new Rect2(transform.Origin, active.Value.Item1.Size * transform.Scale);
+		var transform = active.Value.Anchor.GetGlobalTransformWithCanvas();
+		var target = new Rect2(transform.Origin, active.Value.Anchor.Size * transform.Scale);
 		var bounds = GetViewport().GetVisibleRect().Size;
 		// Centred on the anchor, then kept within the screen edges less Margin; the right limit
 		// wins when the card is wider than the screen.

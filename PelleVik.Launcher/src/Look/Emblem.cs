@@ -21,7 +21,7 @@ public static class Emblem
     /// Angles below are written in degrees and converted here. The trig calls and the spiral all
     /// work in radians.
     /// </summary>
-    private const double Deg = System.Math.PI / 180;
+    private const double Deg = Math.PI / 180;
     private const int Arms = 3;
     private const double ArmTurn = 225 * Deg;                 // each arm sweeps 225 degrees inward
     private const double FallR0 = 27.0;                       // how far out the falling ships begin
@@ -34,18 +34,18 @@ public static class Emblem
     public const int Ships = 3;
 
     /// <summary>An equiangular spiral from (r0, a0) to (r1, a0 + turn): tight leading edge, flaring wake. Returns the decay rate and the point at normalized time t along it.</summary>
-    public static (double K, System.Func<double, SpiralPoint> At) Spiral(double r0, double r1, double a0, double turn)
+    public static (double K, Func<double, SpiralPoint> At) Spiral(double r0, double r1, double a0, double turn)
     {
         // The decay rate is chosen so that r reaches r1 exactly at t = 1. For the falling spiral,
         // ln(27 / 9.5) ≈ 1.045 over 225° ≈ 3.927 rad gives k ≈ 0.266. If r0 equals r1, k is 0 and
         // the path is a circle. r1 must be nonzero and share r0's sign, or the log is undefined.
-        double k = System.Math.Log(r0 / r1) / turn;
+        double k = Math.Log(r0 / r1) / turn;
         return (k, t =>
         {
             // Radius shrinks exponentially with angle, so equal steps in t sweep equal angles but
             // cover less ground as the arm tightens.
-            double r = r0 * System.Math.Exp(-k * t * turn), a = a0 + t * turn;
-            return new SpiralPoint(t, r, a, C + r * System.Math.Cos(a), C + r * System.Math.Sin(a));
+            double r = r0 * Math.Exp(-k * t * turn), a = a0 + t * turn;
+            return new SpiralPoint(t, r, a, C + r * Math.Cos(a), C + r * Math.Sin(a));
         });
     }
 
@@ -58,18 +58,18 @@ public static class Emblem
             // The three arms start 120° apart, at -60°, 60° and 180°, and each runs from radius 30
             // in to 10.1.
             var (_, at) = Spiral(30, 10.1, (f * 120 - 60) * Deg, ArmTurn);
-            var c = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, steps + 1), j => at((double)j / steps)));
+            var c = Enumerable.Range(0, steps + 1).Select(j => at((double)j / steps)).ToArray();
             var inner = new List<(double, double)>();
             var outer = new List<(double, double)>();
             for (int s = 0; s < c.Length; s++)
             {
                 // Each point's direction comes from its two neighbours. At the two ends the index
                 // is clamped, so the difference becomes one-sided there.
-                var (_, _, _, xb, yb) = c[System.Math.Min(s + 1, c.Length - 1)];
-                var (_, _, _, xa, ya) = c[System.Math.Max(s - 1, 0)];
+                var (_, _, _, xb, yb) = c[Math.Min(s + 1, c.Length - 1)];
+                var (_, _, _, xa, ya) = c[Math.Max(s - 1, 0)];
                 // The floor on the length keeps the division finite if two neighbouring samples
                 // coincide.
-                double ln = System.Math.Max(1e-9, System.Math.Sqrt((xb - xa) * (xb - xa) + (yb - ya) * (yb - ya)));
+                double ln = Math.Max(1e-9, Math.Sqrt((xb - xa) * (xb - xa) + (yb - ya) * (yb - ya)));
                 // (nx, ny) is the unit normal to the local direction. The half-width tapers
                 // linearly from 1.7 at the outer start to 0.45 at the inner end.
                 double nx = -(yb - ya) / ln, ny = (xb - xa) / ln, half = (3.4 + -2.5 * s / (c.Length - 1)) / 2;
@@ -90,27 +90,27 @@ public static class Emblem
         var (_, r, a, x, y) = at(t);
         // This is the derivative of (r cos a, r sin a) with respect to a, using dr/da = -k r. It
         // is the direction of travel along the spiral.
-        double tx = -k * r * System.Math.Cos(a) - r * System.Math.Sin(a), ty = -k * r * System.Math.Sin(a) + r * System.Math.Cos(a);
+        double tx = -k * r * Math.Cos(a) - r * Math.Sin(a), ty = -k * r * Math.Sin(a) + r * Math.Cos(a);
         // The arguments are swapped and negated so that 0° points toward -y, where the prow's nose
         // sits at (0, -32).
-        double turn = System.Math.Atan2(tx, -ty) / Deg;     // turn the ship nose to its direction of travel
+        double turn = Math.Atan2(tx, -ty) / Deg;     // turn the ship nose to its direction of travel
         // Scale starts at 0.24 and shrinks with r^0.8. The third value grows from 1 to 2.6.
         // Opacity fades to 0 over the last 12% of t and is also dimmed by up to 30%. For example,
         // at t = 0.94 it is 0.5 × 0.718 ≈ 0.36.
-        return new FallPose(x, y, turn, 0.24 * System.Math.Pow(r / FallR0, 0.8), 1 + 1.6 * System.Math.Pow(t, 2.5), System.Math.Min(1, (1 - t) / 0.12) * (1 - 0.3 * t));
+        return new FallPose(x, y, turn, 0.24 * Math.Pow(r / FallR0, 0.8), 1 + 1.6 * Math.Pow(t, 2.5), Math.Min(1, (1 - t) / 0.12) * (1 - 0.3 * t));
     }
 
     /// <summary>The falling prows at a wall-clock time, evenly spaced, for the intro view.</summary>
-    public static IEnumerable<FallPose> Falling(double time) => System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, Ships), i =>
+    public static IEnumerable<FallPose> Falling(double time) => Enumerable.Range(0, Ships).Select(i =>
     {
         // Offsets of i/3 space the ships evenly in phase, and % 1 wraps each cycle. This assumes
         // time ≥ 0: a negative u would make Pow return NaN. Raising u to 1.45 slows the start. At
         // time 3.75, ship 0 has u = 0.5 and t ≈ 0.37.
-        double u = (time / FallTime + i / (double)Ships) % 1, t = System.Math.Pow(u, 1.45);
+        double u = (time / FallTime + i / (double)Ships) % 1, t = Math.Pow(u, 1.45);
         var p = Fall(t);
         // Opacity ramps up over the first 6% of the cycle, multiplying the fade-out already
         // applied in Fall.
-        return p with { Opacity = p.Opacity * System.Math.Min(1, u / 0.06) };             // burns in as it leaves the wake
+        return p with { Opacity = p.Opacity * Math.Min(1, u / 0.06) };             // burns in as it leaves the wake
     });
 
     /// <summary>The in-place turn at a wall-clock time: the mark turns at <see cref="TurnRate"/> degrees a second forever.</summary>

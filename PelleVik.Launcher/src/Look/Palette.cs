@@ -13,7 +13,7 @@ public readonly record struct Rgb(byte R, byte G, byte B, byte A = 255)
     /// Alpha is clamped to 0..1 before scaling. Math.Round rounds midpoints to even. For example,
     /// 0.72 × 255 = 183.6 rounds to 184, which is 0xB8.
     /// </summary>
-    public Rgb WithAlpha(double a) => this with { A = (byte)System.Math.Round(System.Math.Clamp(a, 0.0, 1.0) * 255) };
+    public Rgb WithAlpha(double a) => this with { A = (byte)Math.Round(Math.Clamp(a, 0.0, 1.0) * 255) };
 
     /// <summary>0..1 floats, in R,G,B,A order, for a GPU colour type assembled by whoever needs it.</summary>
     public (float R, float G, float B, float A) Unit => (R / 255f, G / 255f, B / 255f, A / 255f);
