@@ -108,6 +108,11 @@ public partial class Launcher : Control
     const double HandOffWait = 15;
     private LauncherFlow? flow;
     private Task? running;
+    /// <summary>
+    /// The newer launcher's pid and the moment it was started, in seconds since engine start;
+    /// non-null only while waiting for it to confirm. _Process polls nothing else while this is
+    /// set.
+    /// </summary>
     (int Pid, double StartedAt)? handingOff;
     private Label status = null!;
     private Label build = null!;
@@ -126,11 +131,6 @@ public partial class Launcher : Control
     private string[] given = [];
     private GameWire? wire;
     private LauncherSetup setup = null!;
-    /// <summary>
-    /// The newer launcher's pid and the moment it was started, in seconds since engine start;
-    /// non-null only while waiting for it to confirm. _Process polls nothing else while this is
-    /// set.
-    /// </summary>
     private DesktopInstall? desktop;
     private Control column = null!;
 

@@ -331,7 +331,7 @@ public sealed class DesktopInstall
         foreach (var c in path)
         {
             // The first pass escapes the characters the desktop entry spec reserves inside a
-            // quoted argument, and doubles % so it is not read as a field code. Line 306 then
+            // quoted argument, and doubles % so it is not read as a field code. The Replace below then
             // doubles every backslash, because the whole value is itself unescaped as a string. A
             // path containing a$b becomes "a\\$b" in the file.
             if (c is '"' or '$' or '\\' or '`') { quoted.Append('\\'); }

@@ -5,7 +5,7 @@ using PelleVik.Launcher.Look;
 namespace PelleVik.Launcher.App.Kit;
 
 /// <summary>
-///     The launcher's one icon set (src/launcher/core/Look/Glyphs.cs): each 24-square path data string is
+///     The launcher's one icon set (PelleVik.Launcher/src/Look/Glyphs.cs): each 24-square path data string is
 ///     framed as an svg document Godot renders, white paths on transparency, so a control's icon colour
 ///     tints it.
 /// </summary>
@@ -23,7 +23,7 @@ public static class Icons
         // loudly.
         if (!Glyphs.Set.TryGetValue(name, out var paths))
             throw new KeyNotFoundException(
-                $"No icon \"{name}\" in the launcher's set (src/launcher/core/Look/Glyphs.cs)");
+                $"No icon \"{name}\" in the launcher's set (PelleVik.Launcher/src/Look/Glyphs.cs)");
         return Texture(paths, px);
     }
 
@@ -58,7 +58,7 @@ public partial class IconButton : Button
     private string glyph = "";
     private int px = 20;
 
-    /// <summary>An icon's name in src/launcher/core/Look/Glyphs.cs.</summary>
+    /// <summary>An icon's name in PelleVik.Launcher/src/Look/Glyphs.cs.</summary>
     [Export]
     public string Glyph
     {
